@@ -23,19 +23,17 @@ namespace RalvaVel
     public class MDFeConector
     {
         /// <summary>
-        /// Each connector creates its own COM instances from the registered CLSIDs, so every
+        /// Each connector creates its own COM instances through the interop coclasses, so every
         /// instance carries its own configuration. Creation throws if the component is not
         /// registered on the machine.
         /// </summary>
-        public MDFeX.spdMDFeX MDFe { get; } = (MDFeX.spdMDFeX)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("3B3F8D1A-7D9A-4DE2-A9D0-88879452C160")));
-        public spdMdfeDatasetX.spdMdfeDatasetX MDFeDataSet { get; } = (spdMdfeDatasetX.spdMdfeDatasetX)Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("D652E40B-CFB4-4770-8F65-76163AB9B247")));
+        public MDFeX.spdMDFeX MDFe { get; } = new MDFeX.spdMDFeX();
+        public spdMdfeDatasetX.spdMdfeDatasetX MDFeDataSet { get; } = new spdMdfeDatasetX.spdMdfeDatasetX();
 
         /// <summary>
-        /// BaseUtcOffset ignores daylight saving, and only whole hours are kept. An offset of -3
-        /// hours formats as "-03:00", and a zone at +5:30 would come out as "05:00" with no sign
-        /// and no minutes.
+        /// The local offset now, as ±hh:mm: "-03:00", "+00:00" or "+05:30".
         /// </summary>
-        public string UtcOffset => string.Format("{0:00}:00", System.TimeZoneInfo.Local.BaseUtcOffset.Hours); //--03:00
+        public string UtcOffset => DateTimeOffset.Now.ToString("zzz"); //-03:00
 
         /// <summary>
         /// This must run before anything else on the connector. It unpacks the files that the
@@ -266,10 +264,9 @@ namespace RalvaVel
                             // "0.00" has no group separator, so under a comma-decimal culture
                             // 1234.5 becomes "1234,50", and the Replace turns it into "1234.50".
                             MDFeDataSet.SetFieldAsString("vComp_195", cte.ValorLiquidoDaFatura.ToString("0.00").Replace(",", "."));
-                        // These fields are set while "Comp" is still open, before its SavePart.
+                        MDFeDataSet.SavePart("Comp");
                         MDFeDataSet.SetFieldAsString("vContrato_189", cte.ValorLiquidoDaFatura.ToString("0.00").Replace(",", "."));
                         MDFeDataSet.SetFieldAsString("indPag_190", "0");
-                        MDFeDataSet.SavePart("Comp");
                         // The bank fields are written into infPag after Comp has been saved. They
                         // are omitted when no account is set.
                         if (mdfe.ContaCorrenteRecebimentoFrete != null)
@@ -431,14 +428,14 @@ namespace RalvaVel
                     MDFeDataSet.SetFieldAsString("xSeg_156", mdfe.InfoSeguro.InfoSeguradora.Nome);
                     MDFeDataSet.SetFieldAsString("CNPJ_157", mdfe.InfoSeguro.InfoSeguradora.Cnpj);
                 MDFeDataSet.SetFieldAsString("nApol_158", mdfe.InfoSeguro.NumeroDaApolice);
-                MDFeDataSet.SavePart("seg");
-                // Each endorsement gets its own "naver" part, written after "seg" is closed.
+                // Each endorsement gets its own "naver" part inside "seg".
                 foreach(string averbacao in mdfe.InfoSeguro.AverbacoesAsList)
                 {
                     MDFeDataSet.IncludePart("naver");
                         MDFeDataSet.SetFieldAsString("nAver_159", averbacao);
                     MDFeDataSet.SavePart("naver");
                 }
+                MDFeDataSet.SavePart("seg");
             }
 
             void carregaTotalizadores()
@@ -461,7 +458,6 @@ namespace RalvaVel
                 MDFeDataSet.IncludePart("autXML");
                 MDFeDataSet.SetFieldAsString(empresa.IsJuridica ? "CNPJ_145" : "CPF_146", empresa.CnpjCpf.DesformataCnpjCpf());
                 MDFeDataSet.SavePart("autXML");
-                MDFeDataSet.IncludePart("autXML");
             }
 
             void carregaProdutoPredominante()

@@ -1,0 +1,7 @@
+namespace DataTransfer.DTO
+{
+    public class UnidadeDaFederacaoDTO
+    {
+        public string Sigla { get; set; }
+    }
+}
