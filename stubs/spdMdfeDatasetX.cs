@@ -19,7 +19,6 @@ namespace spdMdfeDatasetX
         public string IdLote { get; set; }
 
         Dictionary<string, string> tags;
-        XElement infMDFe;
         readonly Stack<XElement> partes = new Stack<XElement>();
         List<XElement> lote = new List<XElement>();
 
@@ -41,9 +40,8 @@ namespace spdMdfeDatasetX
         /// </summary>
         public void Include()
         {
-            infMDFe = new XElement(ns + "infMDFe", new XAttribute("versao", Versao));
             partes.Clear();
-            partes.Push(infMDFe);
+            partes.Push(new XElement(ns + "infMDFe", new XAttribute("versao", Versao)));
         }
 
         public void IncludePart(string nome)
@@ -80,6 +78,7 @@ namespace spdMdfeDatasetX
         {
             if (partes.Count != 1)
                 throw new InvalidOperationException($"Save(): the part \"{partes.Peek().Name.LocalName}\" is still open.");
+            XElement infMDFe = partes.Pop();
             string campo(string nome) => (string)infMDFe.Element(ns + nome);
             string dhEmi = campo("dhEmi");
             string emitente = (string)infMDFe.Elements().First(e => e.Name.LocalName == "CNPJ" || e.Name.LocalName == "CPF");
@@ -91,8 +90,6 @@ namespace spdMdfeDatasetX
             infMDFe.Element(ns + "cMDF").AddAfterSelf(new XElement(ns + "cDV", dv));
             infMDFe.SetAttributeValue("Id", "MDFe" + chave + dv);
             lote.Add(new XElement(ns + "MDFe", infMDFe));
-            infMDFe = null;
-            partes.Clear();
         }
 
         /// <summary>
