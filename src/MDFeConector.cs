@@ -530,13 +530,16 @@ namespace RalvaVel
                 // Without a logo, LogotipoEmitente is set to null and the PDF is exported without
                 // one.
                 if (logotipo == null) return null;
-                Image logo = Image.FromStream(new MemoryStream(logotipo));
-                string tempFolder = Path.GetTempPath();
-                string filename = Path.GetRandomFileName().RemoveRight(4) + ".png";
-                string path = tempFolder.Right(2) == @"\" ? $"{tempFolder}{filename}" : $@"{tempFolder}\{filename}";
-                // The logo is always re-encoded as PNG, whatever format the bytes held.
-                logo.Save(path, ImageFormat.Png);
-                return path;
+                using (var bytes = new MemoryStream(logotipo))
+                using (Image logo = Image.FromStream(bytes))
+                {
+                    string tempFolder = Path.GetTempPath();
+                    string filename = Path.GetRandomFileName().RemoveRight(4) + ".png";
+                    string path = tempFolder.Right(2) == @"\" ? $"{tempFolder}{filename}" : $@"{tempFolder}\{filename}";
+                    // The logo is always re-encoded as PNG, whatever format the bytes held.
+                    logo.Save(path, ImageFormat.Png);
+                    return path;
+                }
             }
 
             string pdfFile = Path.GetTempPath() + @"\" + FileNameFacilities.FileNameFromCurrentDateTime() + ".pdf";
