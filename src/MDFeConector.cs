@@ -376,12 +376,12 @@ namespace RalvaVel
                 {
                     // Grouping uses the anonymous-type key, which compares IBGE code and name
                     // together. The same code spelled two ways yields two infMunDescarga parts.
-                    foreach (var missoesPorMunicipio in mdfe.NotasFiscais.ToLookup(n => new { codigo = n.MunicipioDeDescarga.CodigoIbge, nome = n.MunicipioDeDescarga.Nome }))
+                    foreach (var documentosPorMunicipio in mdfe.NotasFiscais.ToLookup(n => new { codigo = n.MunicipioDeDescarga.CodigoIbge, nome = n.MunicipioDeDescarga.Nome }))
                     {
                         MDFeDataSet.IncludePart("infMunDescarga");
-                            MDFeDataSet.SetFieldAsString("cMunDescarga_46", missoesPorMunicipio.Key.codigo);
-                            MDFeDataSet.SetFieldAsString("xMunDescarga_47", missoesPorMunicipio.Key.nome);
-                            foreach (var nfe in missoesPorMunicipio)
+                            MDFeDataSet.SetFieldAsString("cMunDescarga_46", documentosPorMunicipio.Key.codigo);
+                            MDFeDataSet.SetFieldAsString("xMunDescarga_47", documentosPorMunicipio.Key.nome);
+                            foreach (var nfe in documentosPorMunicipio)
                             {
                                 MDFeDataSet.IncludePart("infNFe");
                                     MDFeDataSet.SetFieldAsString("chNFe_58", nfe.ChaveDeAcesso);
@@ -400,12 +400,12 @@ namespace RalvaVel
                 }
                 else if (mdfe.CTes.Any())
                 {
-                    foreach (var missoesPorMunicipio in mdfe.CTes.ToLookup(c => new { codigo = c.MunicipioDeDescarga.CodigoIbge, nome = c.MunicipioDeDescarga.Nome }))
+                    foreach (var documentosPorMunicipio in mdfe.CTes.ToLookup(c => new { codigo = c.MunicipioDeDescarga.CodigoIbge, nome = c.MunicipioDeDescarga.Nome }))
                     {
                         MDFeDataSet.IncludePart("infMunDescarga");
-                            MDFeDataSet.SetFieldAsString("cMunDescarga_46", missoesPorMunicipio.Key.codigo);
-                            MDFeDataSet.SetFieldAsString("xMunDescarga_47", missoesPorMunicipio.Key.nome);
-                            foreach (var cte in missoesPorMunicipio)
+                            MDFeDataSet.SetFieldAsString("cMunDescarga_46", documentosPorMunicipio.Key.codigo);
+                            MDFeDataSet.SetFieldAsString("xMunDescarga_47", documentosPorMunicipio.Key.nome);
+                            foreach (var cte in documentosPorMunicipio)
                             {
                                 MDFeDataSet.IncludePart("infCTe");
                                     MDFeDataSet.SetFieldAsString("chCTe_49", cte.ChaveDeAcesso);
