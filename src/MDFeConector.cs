@@ -204,7 +204,7 @@ namespace RalvaVel
                 {
                     // Contracting parties are written only when the issuer is a service provider
                     // and at least one CTe exists.
-                    if (mdfe.TipoDoEmitente != Constants.VO.TipoDeEmitenteDeMDFeVO.PrestadorDeServico.Codigo) return;
+                    if (mdfe.TipoDoEmitente != TipoDeEmitenteDeMDFeVO.PrestadorDeServico.Codigo) return;
                     if (mdfe.CTes == null) return;
                     if (!mdfe.CTes.Any()) return;
                     foreach (CTe cte in mdfe.CTes)
@@ -238,7 +238,7 @@ namespace RalvaVel
                 {
                     // Payment is skipped only when the issuer is not a service provider and the
                     // carrier is outsourced. Either condition alone still writes payment data.
-                    if (mdfe.TipoDoEmitente != Constants.VO.TipoDeEmitenteDeMDFeVO.PrestadorDeServico.Codigo && mdfe.IsTransportadorTerceirizado) return;
+                    if (mdfe.TipoDoEmitente != TipoDeEmitenteDeMDFeVO.PrestadorDeServico.Codigo && mdfe.IsTransportadorTerceirizado) return;
                     if (mdfe.CTes == null) return;
                     if (!mdfe.CTes.Any()) return;
                     foreach (CTe cte in mdfe.CTes)
@@ -448,9 +448,9 @@ namespace RalvaVel
                 MDFeDataSet.SetFieldAsInteger("qNFe_71", mdfe.NotasFiscais.Count);
                 // Two decimals with a dot, for example 1500 becomes "1500.00". The quantity below
                 // uses four decimals, for example 12.5 becomes "12.5000".
-                MDFeDataSet.SetFieldAsString("vCarga_73", valorDaCarga.ToString("0.00").Replace(",", ".") ?? "");
+                MDFeDataSet.SetFieldAsString("vCarga_73", valorDaCarga.ToString("0.00").Replace(",", "."));
                 MDFeDataSet.SetFieldAsString("cUnid_74", "01");
-                MDFeDataSet.SetFieldAsString("qCarga_75", quantidadeDeCarga.ToString("0.0000").Replace(",", ".") ?? "");
+                MDFeDataSet.SetFieldAsString("qCarga_75", quantidadeDeCarga.ToString("0.0000").Replace(",", "."));
             }
 
             void carregaAutorizados()
